@@ -1,0 +1,9 @@
+using System.Windows;
+
+namespace GoStreamVideoCountdown
+{
+    public partial class App : Application
+    {
+    }
+
+}
