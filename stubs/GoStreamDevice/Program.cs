@@ -53,10 +53,13 @@ static async Task ReadFramesAsync(NetworkStream stream)
         {
             while (pending.Count >= 2 && (pending[0] != 0xEB || pending[1] != 0xA6))
                 pending.RemoveAt(0);
-            if (pending.Count < 5 || pending.Count < 5 + (pending[3] | pending[4] << 8))
+            if (pending.Count < 5)
+                break;
+            int frameLength = 5 + (pending[3] | pending[4] << 8);
+            if (pending.Count < frameLength)
                 break;
 
-            byte[] frame = pending.GetRange(0, 5 + (pending[3] | pending[4] << 8)).ToArray();
+            byte[] frame = pending.GetRange(0, frameLength).ToArray();
             pending.RemoveRange(0, frame.Length);
             if (frame.Length >= 7 && Crc(frame.AsSpan(..^2)) == (frame[^2] | frame[^1] << 8))
                 Console.WriteLine(Encoding.UTF8.GetString(frame, 5, frame.Length - 7).ReplaceLineEndings(" "));
