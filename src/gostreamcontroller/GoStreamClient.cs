@@ -177,10 +177,10 @@ public class GoStreamClient : IDisposable
             if (receivedCrc != calcCrc) return false;
 
             // JSON kiolvasása a payload-bõl
-            ReadOnlySpan<byte> jsonSpan = packet.Slice(5, dataSize);
+            ReadOnlySpan<byte> jsonSpan = packet.Slice(5, dataSize - 2);
             string payload = Encoding.UTF8.GetString(jsonSpan);
 
-            int end = payload.IndexOf('}');
+            int end = payload.LastIndexOf('}');
             if (end >= 0)
                 payload = payload.Substring(0, end + 1);
 

@@ -55,6 +55,13 @@ public sealed class GoStreamClientTests : IDisposable
         var msg = NextMessage();
         Assert.Equal("playbackSkip", msg.Id);
         Assert.Equal([12.5, 100], msg.AsNumberArray());
+
+        // a value holding an object arrives whole (size 74 = JSON 72 + CRC 2, CRC 0x0759)
+        const string nested = "{\"id\":\"playbackSkip\",\"type\":\"clip\",\"value\":{\"current\":12.5,\"total\":100}}";
+        await switcher.WriteAsync((byte[])[0xEB, 0xA6, 0x00, 0x4A, 0x00, .. Encoding.ASCII.GetBytes(nested), 0x59, 0x07]);
+        Assert.True(jsons.TryTake(out json, Timeout));
+        Assert.Equal(nested, json);
+        Assert.Equal(100, NextMessage().Value.GetProperty("total").GetDouble());
     }
 
     [Fact]
