@@ -14,9 +14,6 @@ public partial class WPFMessageBox : Window
     {
         InitializeComponent();
 
-        // biztosítja, hogy {Binding ...} is hozzáférjen
-        DataContext = this;
-
         // ablak saját címe
         Title = title;
 
@@ -28,6 +25,9 @@ public partial class WPFMessageBox : Window
 
         // URL: a link, amire mutatunk / katt
         Url = url;
+
+        // biztosítja, hogy {Binding ...} is hozzáférjen
+        DataContext = this;
     }
 
 
