@@ -48,7 +48,7 @@ public partial class MainWindow : Window
                 dlg.ShowDialog();
             }
         }
-        catch (Exception ex)
+        catch (Exception)
         {
             // silent fail – update check nem állítja meg az appot
             return;
@@ -80,7 +80,7 @@ public partial class MainWindow : Window
                     return new Version(s);
             }
         }
-        catch (Exception ex)
+        catch (Exception)
         {
         }
 

@@ -196,14 +196,14 @@ public class GoStreamClient : IDisposable
                     MessageReceived?.Invoke(msg);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Ha valamiért nem sikerül a deserializálás, logolhatod
             }
 
             return true;
         }
-        catch (Exception ex)
+        catch (Exception)
         {
             return false;
         }
@@ -250,7 +250,7 @@ public class GoStreamClient : IDisposable
 
             await stream!.WriteAsync(packet.AsMemory(0, packet.Length));
         }
-        catch (Exception ex)
+        catch (Exception)
         {
         }
     }
